@@ -1,0 +1,91 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using AssAI;
+using Microsoft.Web.WebView2.Core;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace AssAI.Tests
+{
+    // Chaque test part d'un profil vide (ASSAI_PROFIL, jamais celui de l'utilisateur), en français,
+    // et sa fenêtre vit sur son propre fil d'interface, sur le remplaçant de WebView2.
+    public abstract class Essai : IDisposable
+    {
+        static Essai() { Environment.SetEnvironmentVariable("ASSAI_PROFIL", "tests-" + Process.GetCurrentProcess().Id); }
+
+        internal Fenetre Fenetre;
+        int lu;
+
+        protected Essai()
+        {
+            foreach (string d in new[] { Reglages.DossierLocal, Reglages.DossierRoaming })
+                if (Directory.Exists(d)) Directory.Delete(d, true);
+            typeof(Reglages).GetField("valeurs", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            L.Choisir("fr");
+            AssAI.Barre.Clair = false;
+            Fenetre.Confirmer = (f, texte) => true;
+            lock (CoreWebView2.Journal) lu = CoreWebView2.Journal.Count;
+        }
+
+        public void Dispose()
+        {
+            if (Fenetre != null) Fenetre.Invoke((Action)Fenetre.Close);
+        }
+
+        internal void Demarrer()
+        {
+            Fenetre.DossierLoader = (string)typeof(Fenetre).Assembly.GetType("AssAI.Program")
+                .GetMethod("SortirLoader", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            var pret = new ManualResetEventSlim();
+            var fil = new Thread(() =>
+            {
+                Fenetre = new Fenetre();
+                Fenetre.Shown += delegate { pret.Set(); };
+                Application.Run(Fenetre);
+            });
+            fil.SetApartmentState(ApartmentState.STA);
+            fil.Start();
+            pret.Wait();
+        }
+
+        // La prochaine ligne écrite par le remplaçant de WebView2 qui commence ainsi
+        protected string Attendre(string debut)
+        {
+            for (int i = 0; i < 300; i++, Thread.Sleep(50))
+                lock (CoreWebView2.Journal)
+                    for (; lu < CoreWebView2.Journal.Count; lu++)
+                        if (CoreWebView2.Journal[lu].StartsWith(debut)) return CoreWebView2.Journal[lu++];
+            throw new TimeoutException(debut);
+        }
+
+        protected static string Page() { return File.ReadAllText(Path.Combine(Reglages.DossierLocal, "WebView2", "page.html")); }
+
+        // Un clic sur la page interne montrée : le jeton, l'action, la donnée
+        protected void Agir(string action, string donnee = "") { CoreWebView2.Derniere.Poster(Ecrans.Cle + "\n" + action + "\n" + donnee); }
+
+        internal Barre LaBarre() { return Fenetre.Controls.OfType<Barre>().Single(); }
+
+        protected void VersLeChoix()
+        {
+            Fenetre.Invoke((Action)LaBarre().Choix.PerformClick);
+            Attendre("[WebView2] page: AssAI");
+        }
+
+        protected static int PortLibre()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+    }
+}
