@@ -35,25 +35,39 @@ namespace AssAI.Tests
             lock (CoreWebView2.Journal) lu = CoreWebView2.Journal.Count;
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             if (Fenetre != null) Fenetre.Invoke((Action)Fenetre.Close);
+        }
+
+        // Un seul fil d'interface pour tous les tests : sous Mono, les suites des await y reviennent toujours
+        static readonly Control fil = Fil();
+        static Control Fil()
+        {
+            Control c = null;
+            var pret = new ManualResetEventSlim();
+            var t = new Thread(() =>
+            {
+                c = new Control();
+                c.CreateControl();
+                pret.Set();
+                Application.Run();
+            }) { IsBackground = true };
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+            pret.Wait();
+            return c;
         }
 
         internal void Demarrer()
         {
             Fenetre.DossierLoader = (string)typeof(Fenetre).Assembly.GetType("AssAI.Program")
                 .GetMethod("SortirLoader", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-            var pret = new ManualResetEventSlim();
-            var fil = new Thread(() =>
+            fil.Invoke((Action)(() =>
             {
                 Fenetre = new Fenetre();
-                Fenetre.Shown += delegate { pret.Set(); };
-                Application.Run(Fenetre);
-            });
-            fil.SetApartmentState(ApartmentState.STA);
-            fil.Start();
-            pret.Wait();
+                Fenetre.Show();
+            }));
         }
 
         // La prochaine ligne écrite par le remplaçant de WebView2 qui commence ainsi
@@ -63,7 +77,7 @@ namespace AssAI.Tests
                 lock (CoreWebView2.Journal)
                     for (; lu < CoreWebView2.Journal.Count; lu++)
                         if (CoreWebView2.Journal[lu].StartsWith(debut)) return CoreWebView2.Journal[lu++];
-            throw new TimeoutException(debut);
+            lock (CoreWebView2.Journal) throw new TimeoutException(debut + " ; vu : " + string.Join(" | ", CoreWebView2.Journal.Skip(Math.Max(0, CoreWebView2.Journal.Count - 5))));
         }
 
         protected static string Page() { return File.ReadAllText(Path.Combine(Reglages.DossierLocal, "WebView2", "page.html")); }
