@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using AssAI;
+using Bouchons;
 using Microsoft.Web.WebView2.Core;
 using Xunit;
 
@@ -23,21 +24,31 @@ namespace AssAI.Tests
 
         internal Fenetre Fenetre;
         int lu;
+        protected readonly int port = PortLibre();
+        protected HttpListener serveur;      // le remplaçant du serveur AssAI, « Maison »
 
-        protected Essai()
+        static void Vider()
         {
             foreach (string d in new[] { Reglages.DossierLocal, Reglages.DossierRoaming })
                 if (Directory.Exists(d)) Directory.Delete(d, true);
+        }
+
+        protected Essai()
+        {
+            Vider();
             typeof(Reglages).GetField("valeurs", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             L.Choisir("fr");
             AssAI.Barre.Clair = false;
             Fenetre.Confirmer = (f, texte) => true;
             lock (CoreWebView2.Journal) lu = CoreWebView2.Journal.Count;
+            serveur = ServeurAssAI.Lancer(port, "Maison");
         }
 
-        public virtual void Dispose()
+        public void Dispose()
         {
-            if (Fenetre != null) Fenetre.Invoke((Action)Fenetre.Close);
+            if (Fenetre != null) fil.Invoke((Action)Fenetre.Close);
+            serveur.Close();
+            Vider();
         }
 
         // Un seul fil d'interface pour tous les tests : sous Mono, les suites des await y reviennent toujours
@@ -78,6 +89,13 @@ namespace AssAI.Tests
                     for (; lu < CoreWebView2.Journal.Count; lu++)
                         if (CoreWebView2.Journal[lu].StartsWith(debut)) return CoreWebView2.Journal[lu++];
             lock (CoreWebView2.Journal) throw new TimeoutException(debut + " ; vu : " + string.Join(" | ", CoreWebView2.Journal.Skip(Math.Max(0, CoreWebView2.Journal.Count - 5))));
+        }
+
+        // serveurs.txt : S, id, nom, adresses ; C, id, serveur, nom, identifiant, profil, retenir, hello
+        protected static void Ecrire(string lignes)
+        {
+            Directory.CreateDirectory(Reglages.DossierRoaming);
+            File.WriteAllText(Path.Combine(Reglages.DossierRoaming, "serveurs.txt"), lignes);
         }
 
         protected static string Page() { return File.ReadAllText(Path.Combine(Reglages.DossierLocal, "WebView2", "page.html")); }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
 using AssAI;
 using Bouchons;
 using Microsoft.Web.WebView2.Core;
@@ -12,19 +11,6 @@ namespace AssAI.Tests
     // Les pages internes : un clic (message) entre, une page, un script ou une navigation sort
     public class ServeursTests : Essai
     {
-        readonly int port = PortLibre();
-        HttpListener serveur;
-
-        public ServeursTests() { serveur = ServeurAssAI.Lancer(port, "Maison"); }
-
-        public override void Dispose()
-        {
-            base.Dispose();
-            serveur.Close();
-        }
-
-        static void Ecrire(string lignes) { File.WriteAllText(Path.Combine(Reglages.DossierRoaming, "serveurs.txt"), lignes); }
-
         [Fact]
         public void Un_serveur_s_ajoute_avec_le_nom_qu_il_donne_et_demande_s_il_ne_repond_pas()
         {
@@ -56,7 +42,6 @@ namespace AssAI.Tests
         [Fact]
         public void Un_compte_s_ouvre_sur_la_seconde_adresse_puis_l_erreur_et_reessayer()
         {
-            Directory.CreateDirectory(Reglages.DossierRoaming);
             Ecrire("S\ts1\tMaison\thttp://127.0.0.1:" + PortLibre() + "/\thttp://localhost:" + port + "/\r\nC\tk1\ts1\tA\t\tck1\t0\t0\r\n");
             Demarrer();
             Attendre("[WebView2] http://localhost:" + port + "/ 200");
@@ -92,7 +77,6 @@ namespace AssAI.Tests
         [Fact]
         public void Un_serveur_replie_le_reste()
         {
-            Directory.CreateDirectory(Reglages.DossierRoaming);
             Ecrire("S\ts1\tA\thttp://localhost:" + port + "/\r\nS\ts2\tB\thttp://localhost:" + port + "/\r\n");
             Demarrer();
             Attendre("[WebView2] http://localhost:" + port + "/ 200");
