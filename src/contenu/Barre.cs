@@ -51,8 +51,8 @@ namespace AssAI
 
         static Button Bouton()
         {
-            return new Button { Dock = DockStyle.Right, AutoSize = true, FlatStyle = FlatStyle.Flat,
-                Font = Fenetre.Police(10), Margin = new Padding(0), Padding = new Padding(Fenetre.P(8), 0, Fenetre.P(8), 0) };
+            return new Button { Dock = DockStyle.Right, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
+                FlatStyle = FlatStyle.Flat, Font = Fenetre.Police(10), Margin = new Padding(0), Padding = new Padding(Fenetre.P(8), 0, Fenetre.P(8), 0) };
         }
 
         public void Textes()

@@ -107,6 +107,7 @@ namespace AssAI
         void Colorer()
         {
             BackColor = Barre.Carte;
+            ForeColor = Barre.Texte;
             barre.Colorer();
         }
 
