@@ -17,7 +17,7 @@ using Xunit;
 namespace AssAI.Tests
 {
     // Chaque test part d'un profil vide (ASSAI_PROFIL, jamais celui de l'utilisateur), en français,
-    // et sa fenêtre vit sur son propre fil d'interface, sur le remplaçant de WebView2.
+    // avec le remplaçant du serveur AssAI, et sa fenêtre vit sur le fil d'interface commun, sur le remplaçant de WebView2.
     public abstract class Essai : IDisposable
     {
         static Essai() { Environment.SetEnvironmentVariable("ASSAI_PROFIL", "tests-" + Process.GetCurrentProcess().Id); }
@@ -38,7 +38,7 @@ namespace AssAI.Tests
             Vider();
             typeof(Reglages).GetField("valeurs", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             L.Choisir("fr");
-            AssAI.Barre.Clair = false;
+            Barre.Clair = false;
             Fenetre.Confirmer = (f, texte) => true;
             lock (CoreWebView2.Journal) lu = CoreWebView2.Journal.Count;
             serveur = ServeurAssAI.Lancer(port, "Maison");
