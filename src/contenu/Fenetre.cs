@@ -379,8 +379,7 @@ namespace AssAI
             if (erreur == null)
                 try { Hello.Garder(Hello.Cle, motDePasse, Hello.Disponible); }
                 catch (Exception exc) { erreur = exc.Message; }
-            vue.CoreWebView2.PostWebMessageAsJson(erreur == null ? "{\"hello\":\"enregistre\"}"
-                : "{\"hello\":\"erreur\",\"message\":" + J(erreur) + "}");
+            AuPont(erreur, "{\"hello\":\"enregistre\"}");
         }
 
         public async void HelloLire()
@@ -392,8 +391,12 @@ namespace AssAI
             if (erreur == null)
                 try { mdp = Hello.Lire(Hello.Cle); }
                 catch (Exception exc) { erreur = exc.Message; }
-            vue.CoreWebView2.PostWebMessageAsJson(erreur == null ? "{\"hello\":\"mdp\",\"mdp\":" + J(mdp) + "}"
-                : "{\"hello\":\"erreur\",\"message\":" + J(erreur) + "}");
+            AuPont(erreur, "{\"hello\":\"mdp\",\"mdp\":" + J(mdp) + "}");
+        }
+
+        void AuPont(string erreur, string reponse)
+        {
+            vue.CoreWebView2.PostWebMessageAsJson(erreur == null ? reponse : "{\"hello\":\"erreur\",\"message\":" + J(erreur) + "}");
         }
     }
 }
