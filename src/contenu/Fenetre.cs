@@ -164,6 +164,9 @@ namespace AssAI
                     .Where(s => Reglages.Lire("srv_ouvert_" + s.Id) != "0").Select(s => s.Id))));
         }
 
+        // « Maison · Compte 1 » dans la barre
+        void Titrer(Compte c) { barre.Titre = Comptes.ServeurDe(c.Serveur).Nom + " · " + c.Nom; }
+
         void Fermer(Compte c)
         {
             if (compte != c) return;
@@ -179,7 +182,7 @@ namespace AssAI
             adresseOuverte = null;
             Hello.Cle = s.Id;
             Comptes.MarquerDernier(c);
-            barre.Titre = s.Nom + " · " + c.Nom;
+            Titrer(c);
             int n = ++tour;
             await Vue(c.Profil);
             if (n != tour) return;
@@ -343,7 +346,7 @@ namespace AssAI
                 c.AvecHello = hello.Checked;
                 if (!c.Retenir) Comptes.OublierMdp(c);
                 Comptes.Enregistrer();
-                if (c == compte) barre.Titre = Comptes.ServeurDe(c.Serveur).Nom + " · " + c.Nom;
+                if (c == compte) Titrer(c);
             }
         }
 
