@@ -173,9 +173,9 @@ window.reponse = (r) => {
                 c.Append("<section class='srv" + (pliable ? " pliable" : "") + (ouvert ? " ouvert" : "") + "' data-srv='" + H(s.Id) + "'>" +
                          "<div class=srv-tete" + (pliable ? " role=button tabindex=0 aria-expanded=" + (ouvert ? "true" : "false") : "") + ">" +
                          (pliable ? "<span class=fleche aria-hidden=true>▸</span>" : "") +
-                         "<span class=srv-ico><svg viewBox='0 0 24 24' aria-hidden=true><rect x='4' y='4' width='16' height='7' rx='2'/><rect x='4' y='13' width='16' height='7' rx='2'/><path d='M8 7.5h.01M8 16.5h.01'/></svg></span>" +
+                         "<span class=srv-ico>" + IconeServeur + "</span>" +
                          "<span class=srv-nom>" + H(s.Nom) + "</span>" +
-                         "<button class=icone data-a=modifier_serveur data-id='" + H(s.Id) + "' title='" + H(L.T("srv.modifier_titre")) + "' aria-label='" + H(L.T("srv.modifier_titre") + " : " + s.Nom) + "'><svg viewBox='0 0 24 24' aria-hidden=true><path d='M4 20h4L19 9l-4-4L4 16z'/><path d='M13.5 6.5l4 4'/></svg></button>" +
+                         "<button class=icone data-a=modifier_serveur data-id='" + H(s.Id) + "' title='" + H(L.T("srv.modifier_titre")) + "' aria-label='" + H(L.T("srv.modifier_titre") + " : " + s.Nom) + "'>" + Crayon + "</button>" +
                          "</div>" +
                          "<div class=srv-adr>" + H(string.Join(" · ", s.Adresses)) + "</div>" +
                          "<div class=srv-corps><div class=srv-int>");
@@ -187,8 +187,8 @@ window.reponse = (r) => {
                              "<span>" + H(cpt.Nom) + "</span>" +
                              (string.IsNullOrEmpty(cpt.Identifiant) || cpt.Identifiant == cpt.Nom ? "" : "<small>" + H(cpt.Identifiant) + "</small>") +
                              (actuel ? "<span class=coche aria-label='✓'>✓</span>" : "") + "</button>" +
-                             "<button class=icone data-a=modifier_compte data-id='" + H(cpt.Id) + "' title='" + H(L.T("cpt.modifier_titre")) + "' aria-label='" + H(L.T("cpt.modifier_titre") + " : " + cpt.Nom) + "'><svg viewBox='0 0 24 24' aria-hidden=true><path d='M4 20h4L19 9l-4-4L4 16z'/><path d='M13.5 6.5l4 4'/></svg></button>" +
-                             "<button class='icone danger' data-a=supprimer_compte data-id='" + H(cpt.Id) + "' title='" + H(L.T("cpt.supprimer")) + "' aria-label='" + H(L.T("cpt.supprimer") + " : " + cpt.Nom) + "'><svg viewBox='0 0 24 24' aria-hidden=true><path d='M4 7h16M9 7V4h6v3M6 7l1 13h10l1-13M10 11v6M14 11v6'/></svg></button>" +
+                             "<button class=icone data-a=modifier_compte data-id='" + H(cpt.Id) + "' title='" + H(L.T("cpt.modifier_titre")) + "' aria-label='" + H(L.T("cpt.modifier_titre") + " : " + cpt.Nom) + "'>" + Crayon + "</button>" +
+                             "<button class='icone danger' data-a=supprimer_compte data-id='" + H(cpt.Id) + "' title='" + H(L.T("cpt.supprimer")) + "' aria-label='" + H(L.T("cpt.supprimer") + " : " + cpt.Nom) + "'>" + Corbeille + "</button>" +
                              "</div>");
                 }
                 c.Append("<button class=petit data-a=ajouter_compte data-id='" + H(s.Id) + "'>+ " + H(L.T("cpt.ajouter")) + "</button>" +
