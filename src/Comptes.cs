@@ -129,10 +129,10 @@ static class Comptes {
     static void EffacerProfil(string profil) {
         try { EffacerDossiers(profil); }
         catch {
-            List<string> avEff = (Reglages.Lire("profils_a_effacer") ?? "")
+            List<string> aEffacer = (Reglages.Lire("profils_a_effacer") ?? "")
                 .Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
-            if (!avEff.Contains(profil)) avEff.Add(profil);
-            Reglages.Ecrire("profils_a_effacer", string.Join(",", avEff));
+            if (!aEffacer.Contains(profil)) aEffacer.Add(profil);
+            Reglages.Ecrire("profils_a_effacer", string.Join(",", aEffacer));
         }
     }
 
@@ -149,10 +149,10 @@ static class Comptes {
     // "profils_a_effacer" dans les réglages) : au démarrage, on finit le travail. Chemins
     // contrôlés au passage, pour ne rien effacer en dehors du dossier des profils.
     public static void EffacerProfilsEnAttente() {
-        string[] av = (Reglages.Lire("profils_a_effacer") ?? "").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-        if (av.Length == 0) return;
+        string[] aEffacer = (Reglages.Lire("profils_a_effacer") ?? "").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+        if (aEffacer.Length == 0) return;
         List<string> reste = new List<string>();
-        foreach (string profil in av) {
+        foreach (string profil in aEffacer) {
             if (profil == "" || profil.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || profil.Contains("..")) continue;
             if (Liste.Any(c => c.Profil == profil)) continue;   // profil de nouveau utilisé : on n'y touche pas
             try { EffacerDossiers(profil); }

@@ -14,9 +14,8 @@ namespace AssAI
         // Un profil nommé par ASSAI_PROFIL a ses propres dossiers et ses propres réglages
         static Reglages()
         {
-            string basNom = "AssAI";
             string instance = Environment.GetEnvironmentVariable("ASSAI_PROFIL");
-            Nom = basNom + (instance == null || instance == "" ? "" : "-" + instance);
+            Nom = "AssAI" + (instance == null || instance == "" ? "" : "-" + instance);
             DossierLocal = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Nom);
             DossierRoaming = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Nom);
             Fichier = Path.Combine(DossierRoaming, "reglages.txt");
