@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
@@ -103,7 +104,7 @@ namespace AssAI
 
         public static bool Disponible { get; private set; }
         public static string Etat { get; private set; } = "?";
-        public static async System.Threading.Tasks.Task Preparer()
+        public static async Task Preparer()
         {
             try
             {
@@ -126,7 +127,7 @@ namespace AssAI
             catch { return false; }
         }
 
-        public static async System.Threading.Tasks.Task<string> Verifier(IntPtr fenetre, string message)
+        public static async Task<string> Verifier(IntPtr fenetre, string message)
         {
             try
             {
@@ -157,9 +158,9 @@ namespace AssAI
                 IntPtr appWindow, [MarshalAs(UnmanagedType.HString)] string message, [In] ref Guid riid);
         }
 
-        private static System.Threading.Tasks.Task<T> Attendre<T>(IAsyncOperation<T> op)
+        private static Task<T> Attendre<T>(IAsyncOperation<T> op)
         {
-            var tcs = new System.Threading.Tasks.TaskCompletionSource<T>();
+            var tcs = new TaskCompletionSource<T>();
             op.Completed = delegate (IAsyncOperation<T> o, AsyncStatus etat)
             {
                 try
